@@ -393,7 +393,7 @@ public class AxeFxLink : IDisposable
     public string SetBypass(int blockId, bool bypassed)
     {
         string e = UseSysEx
-            ? SendSysEx(SysEx.BuildParameter(blockId, 255, bypassed ? 1 : 0, normalized: true))
+            ? SendSysEx(SysEx.BuildParameter(blockId, 255, bypassed ? 1 : 0, set: true))
             : SendFunction("byp." + blockId, bypassed ? 0 : 127);
         if (e == null)
         {
@@ -446,7 +446,7 @@ public class AxeFxLink : IDisposable
     }
 
     public string SetParameter(int blockId, int parameterId, int value)
-        => SendSysEx(SysEx.BuildParameter(blockId, parameterId, value, normalized: true));
+        => SendSysEx(SysEx.BuildParameter(blockId, parameterId, value, set: true));
 
     // ============================================================ refresh
 
@@ -709,4 +709,4 @@ public class AxeFxBlockState
     public string Name => Info?.Name ?? ("Block " + Id);
 }
 
-public enum CcKind { Momentary, Toggle, Continuous, Select }
+public enum CcKind { Momentary, Toggle, Continuous, Select, Trigger }

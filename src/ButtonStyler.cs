@@ -1,0 +1,23 @@
+using System.Windows.Forms;
+
+namespace MidiControl
+{
+    /// <summary>Gives every text button of a window one consistent look.</summary>
+    public static class ButtonStyler
+    {
+        public static void ApplyToTextButtons(Control root)
+        {
+            foreach (Control c in root.Controls)
+            {
+                Button b = c as Button;
+                if (b != null && b.Image == null)
+                {
+                    b.FlatStyle = FlatStyle.Standard;
+                    b.UseVisualStyleBackColor = true;
+                    b.Cursor = Cursors.Hand;
+                }
+                if (c.HasChildren) ApplyToTextButtons(c);
+            }
+        }
+    }
+}
