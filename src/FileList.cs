@@ -5,9 +5,6 @@ using System.Drawing;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
-using Melanchall.DryWetMidi.Common;
-using Melanchall.DryWetMidi.Core;
-using Melanchall.DryWetMidi.Devices;
 
 //
 // FormCcMap - the CC-number assignments for the I/O > CTRL page

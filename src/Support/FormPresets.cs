@@ -39,7 +39,7 @@ namespace MidiControl
         public FormPresets(IAxeFxHost host)
         {
             this.host = host;
-            Ui.DialogDefaults(this, "Presets - local preset list", 1100, 720, scaleFonts: true);
+            Ui.DialogDefaults(this, "Presets - local preset list", 1100, 720, sizable: true);
             MinimumSize = new Size(940, 520);
             ShowInTaskbar = true;
 

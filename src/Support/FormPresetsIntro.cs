@@ -76,7 +76,7 @@ namespace MidiControl
 
         public FormSetlistNotes(string setlistName, string notes)
         {
-            Ui.DialogDefaults(this, "Setlist Notes - " + setlistName, 640, 520, scaleFonts: true);
+            Ui.DialogDefaults(this, "Setlist Notes - " + setlistName, 640, 520, sizable: true);
             MinimumSize = new Size(480, 360);
             Ui.Label(this, "Notes for \"" + setlistName + "\"", 12, 12, Ui.Heading, Ui.Accent);
             Ui.Label(this, "Venue, start time, tunings, band reminders... Saved in setlistnotes.txt in the program folder.",

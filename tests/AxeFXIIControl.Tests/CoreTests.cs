@@ -210,4 +210,35 @@ namespace MidiControl.Tests
             Assert.Equal(2, song.Sections[0].Scene);
         }
     }
+
+    public class SetlistNotesTests
+    {
+        [Fact]
+        public void Notes_live_in_blocks_a_text_editor_can_change_and_follow_renames_copies_and_deletes()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "axe-notes-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                var notes = new SetlistNotes(dir);
+                Assert.Equal("", notes.Get("Friday"));
+                Assert.Null(notes.Set("Friday", "Doors 8pm\r\nDrop D for song 3"));
+                Assert.Null(notes.Set("Saturday", "Acoustic set"));
+                string file = Path.Combine(dir, SetlistNotes.FileName);
+                Assert.Equal(new[] { "[[Friday]]", "Doors 8pm", "Drop D for song 3", "", "[[Saturday]]", "Acoustic set" }, File.ReadAllLines(file));
+                File.WriteAllText(file, File.ReadAllText(file).Replace("Acoustic set", "Acoustic set\nbring capo"));
+                Assert.Equal("Acoustic set\r\nbring capo", notes.Get("Saturday"));
+                Assert.Null(notes.Rename("Friday", "Fri"));
+                Assert.Equal("", notes.Get("Friday"));
+                Assert.Null(notes.Copy("Fri", "Fri (copy)"));
+                Assert.Equal(notes.Get("Fri"), notes.Get("Fri (copy)"));
+                Assert.Null(notes.Remove("Fri"));
+                Assert.Equal("", notes.Get("Fri"));
+                Assert.StartsWith("Doors 8pm", notes.Get("Fri (copy)"));
+                Assert.Null(notes.Set("Saturday", ""));
+                Assert.DoesNotContain("[[Saturday]]", File.ReadAllText(file));
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+    }
 }
