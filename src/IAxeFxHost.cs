@@ -10,9 +10,15 @@ namespace MidiControl
         SetlistLibrary Setlists { get; }
         SetlistNotes Notes { get; }
         SetlistPlayer Player { get; }
+        /// <summary>Where the exe and its files live.</summary>
+        string ProgramFolder { get; }
+        StageMonitorSettings MonitorSettings { get; }
+        StageMonitorState MonitorState { get; }
 
         /// <summary>Opens or focuses a window by name: presets, setlists, stage, matrix, foot, sliders, settings, ccmap, axeedit, log.</summary>
         void OpenScreen(string name);
+        /// <summary>A line in the main window's status.</summary>
+        void ShowMessage(string text);
         void SaveSettings();
         /// <summary>The error, or null.</summary>
         string SaveSetlists();

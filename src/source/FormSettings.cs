@@ -19,7 +19,7 @@ namespace MidiControl {
 
         public FormSettings(IAxeFxHost host) {
             this.host = host;
-            Ui.DialogDefaults(this, "Settings - Axe-Fx II Functions (front panel and MIDI)", 1000, 700, resizable: true);
+            Ui.DialogDefaults(this, "Settings - Axe-Fx II Functions (front panel and MIDI)", 1000, 700, sizable: true);
             MinimumSize = new Size(820, 520);
             ShowInTaskbar = true;
             StartPosition = FormStartPosition.CenterParent;
