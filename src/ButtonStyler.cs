@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Windows.Forms;
 
 namespace MidiControl
@@ -13,6 +14,8 @@ namespace MidiControl
                 if (b != null && b.Image == null)
                 {
                     b.FlatStyle = FlatStyle.Standard;
+                    b.BackColor = SystemColors.Control;      // the theme's face where there is one, a light face elsewhere
+                    b.ForeColor = SystemColors.ControlText;
                     b.UseVisualStyleBackColor = true;
                     b.Cursor = Cursors.Hand;
                 }

@@ -656,7 +656,7 @@ SetlistPlayer Player{get{return host.Player;}}
 		//==================================================================== perform
 		void BuildPerform()
 		{
-			panelPerform.Dock=DockStyle.Fill;panelPerform.BackColor=Ui.Dark;
+			panelPerform.Dock=DockStyle.Fill;panelPerform.Size=ClientSize;panelPerform.BackColor=Ui.Dark;
 			// live view
 			perfSetlist.Location=new Point(20,14);perfSetlist.AutoSize=true;
 			perfSetlist.Font=Ui.Heading;perfSetlist.ForeColor=Color.FromArgb(160,170,190);

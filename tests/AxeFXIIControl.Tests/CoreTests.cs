@@ -241,4 +241,30 @@ namespace MidiControl.Tests
             finally { Directory.Delete(dir, true); }
         }
     }
+
+    public class StageMonitorSettingsTests
+    {
+        [Fact]
+        public void Settings_round_trip_clamp_and_choose_a_screen()
+        {
+            var s = new StageMonitorSettings { ScreenName = "HDMI-2", TextScale = 150, HighContrast = true, SafeMargin = 3, BurnInShift = true,
+                                               TunerMode = "full", ShowClock = false, OverviewSeconds = 20 };
+            var section = new AppSettingsSection();
+            s.Save(section);
+            var back = new StageMonitorSettings();
+            back.Load(section);
+            Assert.Equal(("HDMI-2", 150, true, 3, true, "full", false, true, 20),
+                (back.ScreenName, back.TextScale, back.HighContrast, back.SafeMargin, back.BurnInShift, back.TunerMode, back.ShowClock, back.ShowNotes, back.OverviewSeconds));
+            section.Settings["stageMonitor.textScale"].Value = "400";
+            section.Settings["stageMonitor.tuner"].Value = "sideways";
+            section.Settings["stageMonitor.overviewSeconds"].Value = "x";
+            back.Load(section);
+            Assert.Equal((160, "strip", 8), (back.TextScale, back.TunerMode, back.OverviewSeconds));
+
+            back.ScreenName = System.Windows.Forms.Screen.PrimaryScreen.DeviceName;
+            Assert.Equal(System.Windows.Forms.Screen.PrimaryScreen.DeviceName, back.FindScreen().DeviceName);
+            back.ScreenName = "not connected";
+            Assert.Null(back.FindScreen());               // one screen here: no other than the main one
+        }
+    }
 }

@@ -88,5 +88,33 @@ namespace MidiControl.Tests
                 Assert.False(link.GetBlocks(out _).First(b => b.Id == 110).Engaged);
             }
         }
+
+        [Fact]
+        public void The_link_follows_the_unit_and_hears_its_tempo_tuner_and_looper()
+        {
+            using (var unit = new StandIn())
+            using (var link = unit.Link())
+            {
+                int beats = 0, note = -1, looper = 0;
+                link.TempoBeat += () => beats++;
+                link.TunerData += (n, s, c) => note = n;
+                link.LooperStatus += (bits, pos) => looper = bits;
+                unit.Command("preset 5");                        // changed on the unit's front panel
+                Assert.True(StandIn.Wait(() => link.CurrentPreset == 5 && link.CurrentPresetName == "Funk Wah"));
+                unit.Command("scene 4");
+                Assert.True(StandIn.Wait(() => link.CurrentScene == 4));
+                Assert.True(StandIn.Wait(() => beats > 0));
+                Assert.Null(link.TapTempo());
+                Thread.Sleep(400);
+                Assert.Null(link.TapTempo());
+                Assert.InRange(link.GetParameter(141, 32, out _, out _), 130, 170);
+                unit.Command("tune 7 6 -5");
+                Assert.Null(link.SetTuner(true));
+                Assert.True(StandIn.Wait(() => note == 7));
+                Assert.Null(link.SendFunction("looperRecord", 127));
+                Assert.True(StandIn.Wait(() => looper == 1));
+                Assert.Equal("REC", FormAxeFxMain.LooperText(looper));
+            }
+        }
     }
 }

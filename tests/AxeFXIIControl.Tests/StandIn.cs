@@ -12,12 +12,14 @@ namespace MidiControl.Tests
     /// <summary>The Axe-Fx II stand-in (stubs/AxeFxII) running in its own port folder, which this process then uses.</summary>
     public sealed class StandIn : IDisposable
     {
-        public readonly string Folder = Path.Combine(Path.GetTempPath(), "axe-ports-" + Guid.NewGuid().ToString("N"));
+        public readonly string Folder;
+        static string NewFolder => Path.Combine(Path.GetTempPath(), "axe-ports-" + Guid.NewGuid().ToString("N"));
         public readonly List<string> Output = new List<string>();
         readonly Process process;
 
-        public StandIn(string args = "", string portName = "AXE-FX II")
+        public StandIn(string args = "", string portName = "AXE-FX II", string folder = null)
         {
+            Folder = folder ?? NewFolder;
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             var info = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "AxeFxII.exe") + "\" --ports \"" + Folder + "\" --presets \""
                 + Path.Combine(dir, "presets.txt") + "\" " + args)
@@ -40,16 +42,23 @@ namespace MidiControl.Tests
             return true;
         }
 
-        /// <summary>An AxeFxLink on the stand-in's ports, opened the way the main window opens them.</summary>
+        /// <summary>A new AxeFxLink on the stand-in's ports.</summary>
         public AxeFxLink Link(bool connect = true)
         {
             var link = new AxeFxLink();
             link.AttachUi(new SynchronizationContext());
+            Attach(link, connect);
+            return link;
+        }
+
+        /// <summary>Opens the stand-in's ports on the link the way the main window opens them.</summary>
+        public void Attach(AxeFxLink link, bool connect = true)
+        {
             var ins = new ArrayList();
             var outs = new ArrayList();
             MidiDeviceAbstract.ConfigMidiDevices(ins, outs);
             Assert.Contains("AXE-FX II", ins.Cast<string>());
-            MidiOutDevice device = outs.Cast<MidiOutDevice>().First(d => d.deviceName == "AXE-FX II");
+            device = outs.Cast<MidiOutDevice>().First(d => d.deviceName == "AXE-FX II");
             Assert.True(device.MidiOutOpen());
             link.SetOutput(device);
             Assert.Null(link.OpenInput("AXE-FX II"));
@@ -58,11 +67,13 @@ namespace MidiControl.Tests
                 string error = link.Connect();
                 lock (Output) Assert.True(error == null, error + "\n" + string.Join("\n", Output));
             }
-            return link;
         }
+
+        MidiOutDevice device;
 
         public void Dispose()
         {
+            device?.MidiOutClose();
             try { Command("quit"); } catch (Exception) { }
             if (!process.WaitForExit(3000)) process.Kill();
             try { Directory.Delete(Folder, true); } catch (Exception) { }
