@@ -63,7 +63,10 @@ namespace MidiControl.Tests
             if (connect) Unit.Attach(Main.Link);
         }
 
-        public FootController Foot => (FootController)typeof(FormAxeFxMain).GetField("foot", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Main);
+        public FootController Foot => FootOf(Main);
+
+        /// <summary>The main window's own foot controller.</summary>
+        public static FootController FootOf(FormAxeFxMain main) => (FootController)typeof(FormAxeFxMain).GetField("foot", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(main);
 
         /// <summary>Writes key=value pairs into the settings file the main window reads at start.</summary>
         public static void Configure(params string[] settings)

@@ -221,7 +221,7 @@ namespace MidiControl.Tests
                     Assert.Equal("Note 60", next.T2.Describe());
                     using (var main = new FormAxeFxMain())
                     {
-                        FootController foot = (FootController)typeof(FormAxeFxMain).GetField("foot", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(main);
+                        FootController foot = Bench.FootOf(main);
                         foot.Settings = old;
                         old.Get(FootAction.TapTempo, 0);                  // never assigned: not saved
                         Assert.Null(foot.SaveFile(path));
@@ -251,7 +251,7 @@ namespace MidiControl.Tests
                         first.MonitorSettings.TunerMode = "full";
                         first.Setlists.Setlists.Add(new Setlist { Name = "Gig", Songs = { new Song { Name = "A" } } });
                         Assert.Null(first.Notes.Set("Gig", "Doors 8pm"));
-                        FootController foot = (FootController)typeof(FormAxeFxMain).GetField("foot", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(first);
+                        FootController foot = Bench.FootOf(first);
                         foot.Settings.Get(FootAction.NextSong, 0).T1 = new FootTriggerSpec { Type = FootTrigger.ProgramChange, Number = 4 };
                         Assert.Null(foot.Save());
                         first.SaveSettings();
@@ -266,7 +266,7 @@ namespace MidiControl.Tests
                         Assert.Equal("full", second.MonitorSettings.TunerMode);
                         Assert.Equal("A", second.Setlists.Setlists.Single().Songs.Single().Name);
                         Assert.Equal("Doors 8pm", second.Notes.Get("Gig"));
-                        FootController foot = (FootController)typeof(FormAxeFxMain).GetField("foot", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(second);
+                        FootController foot = Bench.FootOf(second);
                         Assert.Equal(4, foot.Settings.Find(FootAction.NextSong, 0).T1.Number);
                         second.Close();
                     }
