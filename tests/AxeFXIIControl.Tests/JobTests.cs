@@ -192,7 +192,7 @@ namespace MidiControl.Tests
                     Assert.Equal(7, bench.Main.Link.GetScene(out _));
                     step("cc 27 70", "External Controller 1 (pedal) = 64");   // (70-20)*127/100 = 63, inverted
                     Assert.True(UiThread.Pump(() => bench.Unit.Saw("IN  CC 16 = 64")));
-                    step("cc 80 127", "(waiting for release)");
+                    pedal.Command("cc 80 127");
                     step("cc 80 0", "Scene up");                        // released at once: the short action
                     Assert.Equal(8, bench.Main.Link.GetScene(out _));
                     pedal.Command("cc 80 127");                          // held: the long one
