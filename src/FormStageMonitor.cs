@@ -304,7 +304,7 @@ namespace MidiControl
                     RectangleF r = new RectangleF(area.Left + i * w, area.Top, w - 0.3f * u, area.Height);
                     Color back = b.Engaged ? Color.FromArgb(30, 150, 60) : S.HighContrast ? Color.FromArgb(210, 210, 210) : Color.FromArgb(45, 50, 62);
                     using (SolidBrush br = new SolidBrush(back)) g.FillRectangle(br, r);
-                    string text = (b.Info != null ? b.Info.Code + (char.IsDigit(b.Name[b.Name.Length - 1]) ? b.Name.Substring(b.Name.Length - 1) : "") : b.Name)
+                    string text = (b.Info != null ? b.Info.Code + PresetScanner.Suffix(b.Info.Name) : b.Name)
                         + (b.Info != null && b.Info.XY ? (b.IsX ? " X" : " Y") : "");
                     using (SolidBrush br = new SolidBrush(b.Engaged ? Color.White : Dim))
                         g.DrawString(text, f, br, r, new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });

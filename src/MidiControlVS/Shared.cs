@@ -480,7 +480,7 @@ namespace MidiControl
             return p;
         }
 
-        static string Suffix(string name)
+        internal static string Suffix(string name)
         {
             char last = name.Length > 0 ? name[name.Length - 1] : ' ';
             return char.IsDigit(last) ? last.ToString() : "";
