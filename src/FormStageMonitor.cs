@@ -135,6 +135,11 @@ namespace MidiControl
             return Color.FromArgb(120, 130, 150);
         }
 
+        static readonly StringFormat OneLine = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
+        static readonly StringFormat Centered = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+        static readonly StringFormat TopCenter = new StringFormat { Alignment = StringAlignment.Center };
+        static readonly StringFormat TopLeft = new StringFormat();
+
         Font F(float size, FontStyle style = FontStyle.Bold)
         {
             return new Font("Microsoft Sans Serif", Math.Max(6f, size), style, GraphicsUnit.Pixel);
@@ -146,10 +151,7 @@ namespace MidiControl
             if (string.IsNullOrEmpty(text) || area.Height <= 0) return;
             using (Font f = F(size, style))
             using (SolidBrush b = new SolidBrush(color))
-            {
-                var fmt = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
-                g.DrawString(text, f, b, new RectangleF(area.Left, area.Top, area.Width, size * 1.3f), fmt);
-            }
+                g.DrawString(text, f, b, new RectangleF(area.Left, area.Top, area.Width, size * 1.3f), OneLine);
             area = new RectangleF(area.Left, area.Top + size * 1.3f, area.Width, area.Height - size * 1.3f);
         }
 
@@ -307,7 +309,7 @@ namespace MidiControl
                     string text = (b.Info != null ? b.Info.Code + PresetScanner.Suffix(b.Info.Name) : b.Name)
                         + (b.Info != null && b.Info.XY ? (b.IsX ? " X" : " Y") : "");
                     using (SolidBrush br = new SolidBrush(b.Engaged ? Color.White : Dim))
-                        g.DrawString(text, f, br, r, new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
+                        g.DrawString(text, f, br, r, Centered);
                 }
         }
 
@@ -320,7 +322,7 @@ namespace MidiControl
             RectangleF text = full ? new RectangleF(area.Left, area.Top + area.Height * 0.2f, area.Width, area.Height * 0.4f) : area;
             using (Font f = F(full ? 5f * u : 1.5f * u))
             using (SolidBrush b = new SolidBrush(c))
-                g.DrawString(note, f, b, text, new StringFormat { Alignment = full ? StringAlignment.Center : StringAlignment.Near });
+                g.DrawString(note, f, b, text, full ? TopCenter : TopLeft);
             RectangleF bar = full ? new RectangleF(area.Left, area.Top + area.Height * 0.65f, area.Width, 2.5f * u)
                                   : new RectangleF(area.Left, area.Top + 1.8f * u, area.Width, area.Height - 1.8f * u);
             using (Pen p = new Pen(Dim, 2)) g.DrawRectangle(p, bar.X, bar.Y, bar.Width, bar.Height);
