@@ -41,9 +41,11 @@ namespace AxeFxIIStandIn
             listener.Start();
             Directory.CreateDirectory(folder);
             File = Path.Combine(folder, name);
-            System.IO.File.WriteAllText(File, ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
             new Thread(() => { while (true) { Thread.Sleep(10); AcceptPending(); } }) { IsBackground = true }.Start();
         }
+
+        /// <summary>Writes the port file, so callers find the port: only once Received is set, or the first message is lost.</summary>
+        public void Open() => System.IO.File.WriteAllText(File, ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
 
         /// <summary>Takes the connections made so far (also before each send, so a port opened before a message hears it).</summary>
         void AcceptPending()
@@ -395,6 +397,7 @@ namespace AxeFxIIStandIn
                 command = unit.Command;
                 Console.WriteLine("Axe-Fx II stand-in, model " + model + ", MIDI channel " + channel + ", port file " + port.File);
             }
+            port.Open();
             Console.Out.Flush();
             string line;
             while ((line = Console.ReadLine()) != null)
