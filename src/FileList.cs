@@ -293,6 +293,7 @@ public class FormSetlistGuide : Form {
 		Font fHead = new Font("Microsoft Sans Serif", 12, FontStyle.Bold);
 		Font fBody = new Font("Microsoft Sans Serif", 9.75f);
 		Font fLegend = new Font("Microsoft Sans Serif", 9.75f, FontStyle.Bold);
+		Disposed += delegate { fHead.Dispose(); fBody.Dispose(); fLegend.Dispose(); };
 		int step = 0;
 		foreach (GuideLine line in Content()) {
 			Color color = line.Scope == GuideScope.AppExtra ? ColorExtra : line.Scope == GuideScope.IIIOnly ? ColorIIIOnly : ColorBoth;

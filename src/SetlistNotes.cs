@@ -80,7 +80,9 @@ namespace MidiControl
 
         public string Copy(string from, string to)
         {
-            string text = Get(from);
+            string text;
+            try { text = Read().Find(b => b.Key == from).Value ?? ""; }
+            catch (Exception ex) { return "Could not read the setlist notes (" + FileName + "): " + ex.Message; }
             return text.Length == 0 ? null : Set(to, text);
         }
 

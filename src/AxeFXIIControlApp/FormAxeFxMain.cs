@@ -533,6 +533,14 @@ namespace MidiControl
                 labelMessage.Text = "Presets are being read - press Cancel in the Presets window first.";
                 return;
             }
+            string setlistError = SaveSetlists();
+            if (setlistError != null && MessageBox.Show(this, setlistError + "\n\nClose anyway? The setlist changes will be lost.", "Setlists",
+                                                        MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
+            {
+                e.Cancel = true;
+                labelMessage.Text = setlistError;
+                return;
+            }
             if (axeEditProcess != null)
             {
                 try { axeEditProcess.EnableRaisingEvents = false; } catch (Exception) { }
@@ -541,7 +549,6 @@ namespace MidiControl
             pollTimer.Stop();
             retryTimer.Stop();
             SaveSettings();
-            SaveSetlists();
             try { foot.Close(); } catch (Exception) { }
             try { link.Dispose(); } catch (Exception) { }
             if (mod != null) { try { mod.MidiOutClose(); } catch (Exception) { } }
@@ -572,6 +579,7 @@ namespace MidiControl
             link.SetOutput(null);
             if (string.IsNullOrEmpty(name)) { UpdateConnectionLabel(); return; }
             MidiDeviceAbstract.ConfigMidiDevices(midiInDevices, midiOutDevices);
+            labelMessage.Text = "";
             foreach (MidiOutDevice m in midiOutDevices)
             {
                 if (m.deviceName != name) continue;

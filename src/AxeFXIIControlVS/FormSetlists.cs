@@ -272,8 +272,9 @@ SetlistPlayer Player{get{return host.Player;}}
 			Setlist copy=new Setlist{Name=name,Songs=src.Songs.Select(x=>x.Clone()).ToList()};
 			int at=CurrentIndex+1;
 			Lib.Setlists.Insert(at,copy);
-			host.Notes.Copy(src.Name,name);	// the copy's notes are a copy too
+			string err=host.Notes.Copy(src.Name,name);	// the copy's notes are a copy too
 			FillSetlists(at);Save();
+			if(err!=null)labelStatus.Text=err;
 		}
 		void DeleteSetlist()
 		{
@@ -705,7 +706,7 @@ SetlistPlayer Player{get{return host.Player;}}
 			Button songNotes=Ui.Button(panelPerform,"Setlist Notes",960,590,126,delegate{
 				Setlist sl=Player.Setlist;if(sl==null)return;
 				using(FormSetlistNotes dlg=new FormSetlistNotes(sl.Name,host.Notes.Get(sl.Name)))
-					if(dlg.ShowDialog(this)==DialogResult.OK)host.Notes.Set(sl.Name,dlg.NotesText);
+					if(dlg.ShowDialog(this)==DialogResult.OK){string err=host.Notes.Set(sl.Name,dlg.NotesText);if(err!=null)perfStatus.Text=err;}
 			},24);
 			songNotes.Anchor=AnchorStyles.Bottom|AnchorStyles.Right;songNotes.TabStop=false;
 			Button done=Ui.Button(panelPerform,"Exit (Esc)",1096,590,126,delegate{StopPerform();},24);
@@ -768,6 +769,7 @@ SetlistPlayer Player{get{return host.Player;}}
 			perfNotes.Text=song.Notes??"";
 			perfNext.Text=Player.SongIndex+1<s.Songs.Count?"Next: "+s.Songs[Player.SongIndex+1].Name:"Last song of the set";
 			perfSections.SuspendLayout();
+			foreach(Control old in perfSections.Controls.Cast<Control>().ToList()){Font f=old.Font;old.Dispose();f.Dispose();}
 			perfSections.Controls.Clear();
 			for(int i=0;i<song.Sections.Count;i++)
 			{

@@ -233,7 +233,7 @@ namespace MidiControl
             bar.ValueChanged += delegate { val.Text = bar.Value.ToString(); };
             bar.MouseUp += delegate
             {
-                if (Link.IsOutputOpen) Result(Link.SendFunction(current, bar.Value), "Sent " + CcText(current) + " = " + bar.Value + ".");
+                if (Link.IsOutputOpen && NeedOutput()) Result(Link.SendFunction(current, bar.Value), "Sent " + CcText(current) + " = " + bar.Value + ".");
             };
             if (combo != null)
                 combo.SelectedIndexChanged += delegate
@@ -395,7 +395,7 @@ namespace MidiControl
             bar.ValueChanged += delegate
             {
                 val.Text = bar.Value.ToString();
-                if (Link.IsOutputOpen) Link.SendFunction(key(), bar.Value);
+                if (Link.IsOutputOpen && NeedOutput()) Result(Link.SendFunction(key(), bar.Value), "Sent " + CcText(key()) + " = " + bar.Value + ".");
             };
             Ui.Button(p, "Send", 590, 40, 120, delegate
             {

@@ -575,8 +575,8 @@ public class AxeFxLink : IDisposable
     {
         if (SuppressAutoRefresh) return;
         if (!IsConnected) { Post(() => StateChanged?.Invoke()); return; }
-        if (refreshTimer == null) refreshTimer = new Timer(_ => RefreshNow(), null, delayMs, Timeout.Infinite);
-        else refreshTimer.Change(delayMs, Timeout.Infinite);
+        if (refreshTimer == null) { var timer = new Timer(_ => RefreshNow()); if (Interlocked.CompareExchange(ref refreshTimer, timer, null) != null) timer.Dispose(); }
+        refreshTimer.Change(delayMs, Timeout.Infinite);
     }
 
     Timer refreshTimer;

@@ -90,7 +90,7 @@ namespace MidiControl
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception) { try { File.Copy(path, path + ".bad", true); } catch (Exception) { } }
             return new SetlistLibrary();
         }
 

@@ -177,15 +177,16 @@ namespace MidiControl
             if (inputs.ContainsKey(name)) return null;
             if (Link.SysEx.InputDeviceName == name)
                 return "'" + name + "' is the Axe-Fx II's own MIDI In - use the \"" + AxeInput + "\" option for it.";
+            InputDevice dev = null;
             try
             {
-                var dev = InputDevice.GetByName(name);
+                dev = InputDevice.GetByName(name);
                 dev.EventReceived += (s, e) => OnEvent(name, e);
                 dev.StartEventsListening();
                 inputs[name] = dev;
                 return null;
             }
-            catch (Exception ex) { return "'" + name + "' isn't available (" + ex.Message + ") - it is opened automatically when it appears."; }
+            catch (Exception ex) { dev?.Dispose(); return "'" + name + "' isn't available (" + ex.Message + ") - it is opened automatically when it appears."; }
         }
 
         private void ReopenMissing()

@@ -96,6 +96,7 @@ namespace MidiControl {
             grid.Rows.Clear();
             foreach (var f in shown) {
                 int r = grid.Rows.Add(f.Number, f.Title, f.Category, f.Location, MidiLabel(f));
+                grid.Rows[r].Tag = f;
                 if (f.HasMidi) grid.Rows[r].Cells[4].Style.ForeColor = ToolbarIcons.GridPlayColor;
             }
             grid.ResumeLayout();
@@ -122,8 +123,7 @@ namespace MidiControl {
 
         private AxeFxFunction Selected() {
             if (grid.SelectedRows.Count == 0) return null;
-            int r = grid.SelectedRows[0].Index;
-            return r >= 0 && r < shown.Count ? shown[r] : null;
+            return grid.SelectedRows[0].Tag as AxeFxFunction;
         }
 
         private void ShowPreview() {
@@ -136,7 +136,7 @@ namespace MidiControl {
 
         private void OpenSelected() {
             var f = Selected();
-            if (f == null && shown.Count > 0) f = shown[0];
+            if (f == null && grid.Rows.Count > 0) f = grid.Rows[0].Tag as AxeFxFunction;
             if (f == null) return;
             using (var d = new FormFunctionDialog(host, f)) d.ShowDialog(this);
         }

@@ -313,6 +313,25 @@ namespace MidiControl.Tests
         }
 
         [Fact]
+        public void Settings_sorted_by_a_column_previews_the_function_of_the_selected_row()
+        {
+            UiThread.Run(() =>
+            {
+                using (var main = new FormAxeFxMain())
+                using (var settings = new FormSettings(main))
+                {
+                    settings.Show(main);
+                    DataGridView grid = Bench.Find<DataGridView>(settings, g => true);
+                    grid.Sort(grid.Columns[1], System.ComponentModel.ListSortDirection.Descending);
+                    DataGridViewRow top = grid.Rows[0];
+                    grid.CurrentCell = top.Cells[0];
+                    string title = top.Cells[0].Value + ".  " + top.Cells[1].Value + "     (" + top.Cells[3].Value + ")";
+                    Assert.NotNull(Bench.Find<Label>(settings, l => l.Text == title));
+                }
+            });
+        }
+
+        [Fact]
         public void Cc_map_reads_the_block_ccs_of_the_unit_and_saves_them()
         {
             UiThread.Run(() =>

@@ -125,6 +125,7 @@ namespace MidiControl
             Link.RunBackground(delegate {
                 string e;
                 int originalScene = Link.GetScene(out e);
+                Array.Clear(scenes, 0, scenes.Length);
                 for (int scene = 1; scene <= 8; scene++)
                 {
                     Link.SendSysEx(Link.SysEx.BuildScene(scene - 1));
