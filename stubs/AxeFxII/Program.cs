@@ -44,8 +44,15 @@ namespace AxeFxIIStandIn
             new Thread(() => { while (true) { Thread.Sleep(10); AcceptPending(); } }) { IsBackground = true }.Start();
         }
 
-        /// <summary>Writes the port file, so callers find the port: only once Received is set, or the first message is lost.</summary>
-        public void Open() => System.IO.File.WriteAllText(File, ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
+        /// <summary>Writes the port file, so callers find the port: only once Received is set, or the first message is lost.
+        /// It is written hidden (a dot file) and then renamed, so no caller reads it before its number is in it.</summary>
+        public void Open()
+        {
+            string hidden = Path.Combine(Path.GetDirectoryName(File), "." + Path.GetFileName(File));
+            System.IO.File.WriteAllText(hidden, ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
+            System.IO.File.Delete(File);
+            System.IO.File.Move(hidden, File);
+        }
 
         /// <summary>Takes the connections made so far (also before each send, so a port opened before a message hears it).</summary>
         void AcceptPending()
