@@ -24,7 +24,7 @@ public class AxeFxLink : IDisposable
 
     public int MidiChannel = 1;                 // 1..16
     public int UnitPcOffset = 0;                // the unit's "MIDI PC OFFSET" menu setting
-    public int PresetCount = 768;
+    public int PresetCount = AxeFxData.PresetsXL;
     public bool PreferSysEx = true;             // false = use CC map (scenes/blocks work even if connection failed)
     public int RequestTimeoutMs = 600;
     public bool PresetMsbFirst = true;          // how preset numbers are spelled in the SysEx
@@ -195,13 +195,13 @@ public class AxeFxLink : IDisposable
         if (!IsOutputOpen) return "Select the Axe-Fx II MIDI Out device first.";
         if (!IsInputOpen) return "Select the Axe-Fx II MIDI In device first (needed for two-way control).";
 
-        var f = Ask(SysEx.Build(0x08),
-                    m => m.Function == 0x08, 1200, out var err);
+        var f = Ask(SysEx.Build(AxeFxSysEx.FnFirmwareVersion),
+                    m => m.Function == AxeFxSysEx.FnFirmwareVersion, 1200, out var err);
         if (f == null) return err + " Check the MIDI devices and the Model setting (Detect).";
 
         FirmwareText = f.Data.Length >= 2 ? $"{f.Data[0]}.{f.Data[1]:00}" : "?";
         IsConnected = true;
-        SendSysEx(SysEx.Build(0x23, 1));
+        SendSysEx(SysEx.Build(AxeFxSysEx.FnLooperStatus, 1));
         Say($"Connected to {AxeFxSysEx.ModelName(SysEx.Model)} - firmware {FirmwareText}.");
         return null;
     }
@@ -210,11 +210,11 @@ public class AxeFxLink : IDisposable
     public byte DetectModel()
     {
         var before = SysEx.Model;
-        foreach (var m in new byte[] { 0x07, 0x06, 0x03 })
+        foreach (var m in new byte[] { AxeFxSysEx.ModelAxeFxIIXLPlus, AxeFxSysEx.ModelAxeFxIIXL, AxeFxSysEx.ModelAxeFxII })
         {
             SysEx.Model = m;
-            var r = Ask(SysEx.Build(0x08),
-                        x => x.Function == 0x08, 800, out _);
+            var r = Ask(SysEx.Build(AxeFxSysEx.FnFirmwareVersion),
+                        x => x.Function == AxeFxSysEx.FnFirmwareVersion, 800, out _);
             if (r != null) return r.Model != 0 ? r.Model : m;
         }
         SysEx.Model = before;
@@ -225,7 +225,7 @@ public class AxeFxLink : IDisposable
     {
         if (IsConnected && IsOutputOpen)
         {
-            SendSysEx(SysEx.Build(0x42));
+            SendSysEx(SysEx.Build(AxeFxSysEx.FnDisconnect));
             Thread.Sleep(30);
         }
         IsConnected = false;
@@ -252,8 +252,8 @@ public class AxeFxLink : IDisposable
     public bool IsPresetLoaded(int n, out int reported, out string error)
     {
         reported = -1;
-        var r = Ask(SysEx.Build(0x14), out error);
-        if (r == null || r.Function != 0x14 || r.Data.Length < 2) return false;
+        var r = Ask(SysEx.Build(AxeFxSysEx.FnPresetNumber), out error);
+        if (r == null || r.Function != AxeFxSysEx.FnPresetNumber || r.Data.Length < 2) return false;
         int msb = ((r.Data[0] & 0x7F) << 7) | (r.Data[1] & 0x7F);
         int lsb = (r.Data[0] & 0x7F) | ((r.Data[1] & 0x7F) << 7);
         reported = PresetMsbFirst ? msb : lsb;
@@ -264,7 +264,7 @@ public class AxeFxLink : IDisposable
     byte[] BuildSetPreset(int n, bool msbFirst)
     {
         byte msb = (byte)((n >> 7) & 0x7F), lsb = (byte)(n & 0x7F);
-        return SysEx.Build(0x3C, new[] { msbFirst ? msb : lsb, msbFirst ? lsb : msb });
+        return SysEx.Build(AxeFxSysEx.FnSetPresetNumber, new[] { msbFirst ? msb : lsb, msbFirst ? lsb : msb });
     }
 
     // sends the Program Change and, when the unit doesn't answer to it, SysEx:
@@ -393,7 +393,7 @@ public class AxeFxLink : IDisposable
     public string SetBypass(int blockId, bool bypassed)
     {
         string e = UseSysEx
-            ? SendSysEx(SysEx.BuildParameter(blockId, 255, bypassed ? 1 : 0, set: true))
+            ? SendSysEx(SysEx.BuildParameter(blockId, AxeFxSysEx.BypassParameterId, bypassed ? 1 : 0, set: true))
             : SendFunction("byp." + blockId, bypassed ? 0 : 127);
         if (e == null)
         {
@@ -423,7 +423,7 @@ public class AxeFxLink : IDisposable
     {
         bpm = Math.Max(30, Math.Min(250, bpm));
         if (!IsOutputOpen) return "No MIDI Out device is open.";
-        return SendSysEx(SysEx.BuildParameter(141, 32, bpm, true));
+        return SendSysEx(SysEx.BuildParameter(AxeFxSysEx.ControllersBlockId, AxeFxSysEx.TempoParameterId, bpm, true));
     }
 
     public string TapTempo() => SendFunction("tempo", 127);
@@ -452,8 +452,8 @@ public class AxeFxLink : IDisposable
 
     public int GetPresetNumber(out string error)
     {
-        var r = Ask(SysEx.Build(0x14), out error);
-        if (r == null || r.Function != 0x14 || r.Data.Length < 2) return -1;
+        var r = Ask(SysEx.Build(AxeFxSysEx.FnPresetNumber), out error);
+        if (r == null || r.Function != AxeFxSysEx.FnPresetNumber || r.Data.Length < 2) return -1;
 
         int msb = ((r.Data[0] & 0x7F) << 7) | (r.Data[1] & 0x7F);
         int lsb = (r.Data[0] & 0x7F) | ((r.Data[1] & 0x7F) << 7);
@@ -471,23 +471,23 @@ public class AxeFxLink : IDisposable
 
     public string GetPresetName(out string error)
     {
-        var r = Ask(SysEx.Build(0x0F), out error);
-        if (r == null || r.Function != 0x0F) return null;
+        var r = Ask(SysEx.Build(AxeFxSysEx.FnPresetName), out error);
+        if (r == null || r.Function != AxeFxSysEx.FnPresetName) return null;
         return r.StringAt(0);
     }
 
     public int GetScene(out string error)
     {
         var r = Ask(SysEx.BuildScene(0x7F), out error);
-        if (r == null || r.Function != 0x29 || r.Data.Length < 1) return 0;
+        if (r == null || r.Function != AxeFxSysEx.FnScene || r.Data.Length < 1) return 0;
         int scene = r.Data[0];
         return scene >= 0 && scene <= 7 ? scene + 1 : 0;
     }
 
     public List<AxeFxBlockState> GetBlocks(out string error)
     {
-        var r = Ask(SysEx.Build(0x0E), out error);
-        if (r == null || r.Function != 0x0E) return null;
+        var r = Ask(SysEx.Build(AxeFxSysEx.FnPresetBlocksData), out error);
+        if (r == null || r.Function != AxeFxSysEx.FnPresetBlocksData) return null;
         return ParseBlocks(r.Data);
     }
 
@@ -524,7 +524,7 @@ public class AxeFxLink : IDisposable
         label = null;
         // the reply is matched on the block and parameter IDs
         var req = SysEx.BuildParameter(blockId, parameterId, 0, false);
-        var r = Ask(req, m => m.Function == 0x02
+        var r = Ask(req, m => m.Function == AxeFxSysEx.FnBlockParameter
                            && m.Data.Length >= 7
                            && AxeFxSysEx.Dec14(m.Data[0], m.Data[1]) == blockId
                            && AxeFxSysEx.Dec14(m.Data[2], m.Data[3]) == parameterId,
@@ -537,28 +537,28 @@ public class AxeFxLink : IDisposable
 
     public int GetCpu(out string error)
     {
-        var r = Ask(SysEx.Build(0x13), out error);
-        if (r == null || r.Function != 0x13 || r.Data.Length < 1) return -1;
+        var r = Ask(SysEx.Build(AxeFxSysEx.FnCpuUsage), out error);
+        if (r == null || r.Function != AxeFxSysEx.FnCpuUsage || r.Data.Length < 1) return -1;
         return r.Data[0];
     }
 
     public int GetEdited(out string error)
     {
-        var r = Ask(SysEx.Build(0x2A), out error);
-        if (r == null || r.Function != 0x2A || r.Data.Length < 1) return -1;
+        var r = Ask(SysEx.Build(AxeFxSysEx.FnEditedStatus), out error);
+        if (r == null || r.Function != AxeFxSysEx.FnEditedStatus || r.Data.Length < 1) return -1;
         return r.Data[0];
     }
 
     public int GetUnitMidiChannel(out string error)
     {
-        var r = Ask(SysEx.Build(0x17), out error);
-        if (r == null || r.Function != 0x17 || r.Data.Length < 1) return -1;
+        var r = Ask(SysEx.Build(AxeFxSysEx.FnMidiChannel), out error);
+        if (r == null || r.Function != AxeFxSysEx.FnMidiChannel || r.Data.Length < 1) return -1;
         return r.Data[0];
     }
 
     public string GetFirmware(out string error)
     {
-        var r = Ask(SysEx.Build(0x08), m => m.Function == 0x08, RequestTimeoutMs, out error);
+        var r = Ask(SysEx.Build(AxeFxSysEx.FnFirmwareVersion), m => m.Function == AxeFxSysEx.FnFirmwareVersion, RequestTimeoutMs, out error);
         if (r == null || r.Data.Length < 2) return null;
         return $"{r.Data[0]}.{r.Data[1]:00}";
     }
@@ -628,17 +628,17 @@ public class AxeFxLink : IDisposable
     {
         switch (m.Function)
         {
-            case 0x0D:
+            case AxeFxSysEx.FnTunerInfo:
                 if (m.Data.Length >= 3)
                 {
                     int note = m.Data[0], str = m.Data[1], cents = m.Data[2];
                     Post(() => TunerData?.Invoke(note, str, cents));
                 }
                 break;
-            case 0x10:
+            case AxeFxSysEx.FnTempoBeat:
                 Post(() => TempoBeat?.Invoke());
                 break;
-            case 0x23:
+            case AxeFxSysEx.FnLooperStatus:
                 if (m.Data.Length >= 2)
                 {
                     LooperBits = m.Data[0]; LooperPosition = m.Data[1];
@@ -646,7 +646,7 @@ public class AxeFxLink : IDisposable
                     Post(() => LooperStatus?.Invoke(bits, pos));
                 }
                 break;
-            case 0x21:
+            case AxeFxSysEx.FnFrontPanelChange:
                 Log("IN   " + m);
                 Post(() => FrontPanelChanged?.Invoke());
                 ScheduleRefresh(150);

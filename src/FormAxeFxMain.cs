@@ -718,16 +718,16 @@ namespace MidiControl
 
         void ApplyModel()
         {
-            byte[] models = { 7, 6, 3 };
+            byte[] models = { AxeFxSysEx.ModelAxeFxIIXLPlus, AxeFxSysEx.ModelAxeFxIIXL, AxeFxSysEx.ModelAxeFxII };
             byte m = models[Math.Max(0, comboModel.SelectedIndex)];
             link.SysEx.Model = m;
-            link.PresetCount = m == 3 ? 384 : 768;
+            link.PresetCount = m == AxeFxSysEx.ModelAxeFxII ? AxeFxData.PresetsII : AxeFxData.PresetsXL;
             FillPresetCombo();
         }
 
         void SetModelCombo(byte m)
         {
-            comboModel.SelectedIndex = m == 3 ? 2 : (m == 6 ? 1 : 0);
+            comboModel.SelectedIndex = m == AxeFxSysEx.ModelAxeFxII ? 2 : (m == AxeFxSysEx.ModelAxeFxIIXL ? 1 : 0);
             ApplyModel();
         }
 
@@ -1521,7 +1521,7 @@ namespace MidiControl
                 if (int.TryParse(GetSetting(s, "unitChannelBase"), out n) && (n == 0 || n == 1)) link.UnitChannelBase = n;
                 autoMidiTestDone = string.Equals(GetSetting(s, "autoMidiTestDone"), "true", StringComparison.OrdinalIgnoreCase);
                 link.MidiChannel = (int)nudChannel.Value;
-                if (int.TryParse(GetSetting(s, "model"), out n) && (n == 3 || n == 6 || n == 7)) SetModelCombo((byte)n); else ApplyModel();
+                if (int.TryParse(GetSetting(s, "model"), out n) && (n == AxeFxSysEx.ModelAxeFxII || n == AxeFxSysEx.ModelAxeFxIIXL || n == AxeFxSysEx.ModelAxeFxIIXLPlus)) SetModelCombo((byte)n); else ApplyModel();
                 if (int.TryParse(GetSetting(s, "unitPcOffset"), out n) && n >= 0 && n <= 255) link.UnitPcOffset = n;
                 if (int.TryParse(GetSetting(s, "requestTimeoutMs"), out n) && n >= 200 && n <= 5000) link.RequestTimeoutMs = n;
                 link.PreferSysEx = !string.Equals(GetSetting(s, "preferSysEx"), "false", StringComparison.OrdinalIgnoreCase);

@@ -201,7 +201,7 @@ namespace MidiControl
             learnFrom.Items.Clear();
             learnFrom.Items.Add("Any ticked input");
             foreach (string d in S.Devices) learnFrom.Items.Add(d);
-            if (S.ListenOnAxeInput) learnFrom.Items.Add("Axe-Fx II MIDI In");
+            if (S.ListenOnAxeInput) learnFrom.Items.Add(FootController.AxeInput);
             int keepIdx = keep != null ? learnFrom.Items.IndexOf(keep) : -1;
             learnFrom.SelectedIndex = Math.Max(0, keepIdx);
         }
@@ -245,11 +245,11 @@ namespace MidiControl
             g.Columns.AddRange(c0, c1, c2, c3, c4, c5, c6, c7, c8, c9, c10);
             g.Columns[ColNote].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             g.Columns[ColNote].MinimumWidth = 140;
-            g.Columns[5].ToolTipText = "Long press (momentary CC switches only): hold the switch for 0.6 s to run this instead.";
+            g.Columns[ColLong].ToolTipText = "Long press (momentary CC switches only): hold the switch for 0.6 s to run this instead.";
             // conflict warnings read as errors at a glance: red text in the Notes column
             g.Columns[ColNote].DefaultCellStyle.ForeColor = Color.FromArgb(170, 30, 30);
-            g.Columns[1].DefaultCellStyle.Font = Ui.Bold;
-            g.Columns[3].DefaultCellStyle.Font = Ui.Bold;
+            g.Columns[ColT1].DefaultCellStyle.Font = Ui.Bold;
+            g.Columns[ColT2].DefaultCellStyle.Font = Ui.Bold;
             g.ColumnHeadersDefaultCellStyle.Font = Ui.Bold;
 
             g.CellContentClick += Grid_CellContentClick;
@@ -279,7 +279,7 @@ namespace MidiControl
             FootFunction f = FuncsOf(g)[r];
             FootBinding b = S.Find(f.Action, f.Param);
             DataGridViewRow row = g.Rows[r];
-            row.Cells[0].Value = f.Name;
+            row.Cells[ColFunc].Value = f.Name;
             row.Cells[ColT1].Value = b != null && b.T1 != null ? b.T1.Describe() : "";
             row.Cells[ColT2].Value = b != null && b.T2 != null ? b.T2.Describe() : "";
             int li = b != null ? Array.IndexOf(LongChoices, b.LongAction) : 0;
@@ -328,7 +328,7 @@ namespace MidiControl
                     string n = Notes(S.Find(f.Action, f.Param));
                     g.Rows[r].Cells[ColNote].Value = n;
                     g.Rows[r].Cells[ColNote].ToolTipText = n;
-                    g.Rows[r].Cells[1].Style.ForeColor = g.Rows[r].Cells[3].Style.ForeColor = n.Length > 0 ? Color.FromArgb(170, 30, 30) : Color.Black;
+                    g.Rows[r].Cells[ColT1].Style.ForeColor = g.Rows[r].Cells[ColT2].Style.ForeColor = n.Length > 0 ? Color.FromArgb(170, 30, 30) : Color.Black;
                 }
         }
 
@@ -593,7 +593,7 @@ namespace MidiControl
 
         private string ProfileDir()
         {
-            string p = Path.Combine(host.ProgramFolder, "FootProfiles");
+            string p = Path.Combine(host.ProgramFolder, FootController.ProfileFolder);
             try { Directory.CreateDirectory(p); } catch (Exception) { }
             return p;
         }

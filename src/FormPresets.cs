@@ -177,8 +177,7 @@ namespace MidiControl
             PresetCache c = host.Cache;
             if (c.IsFactory)
             {
-                banner.Text = "These are the default presets provided in the Axe-Fx II XL / XL+. " +
-                    "Your Axe is likely different and you likely need to 'Resync All'.  " +
+                banner.Text = FactoryNotice + "  " +
                     "Presets the Workbench loads are updated automatically; Resync All replaces the whole list.";
                 banner.BackColor = Color.FromArgb(255, 222, 200);
                 return;

@@ -209,7 +209,7 @@ namespace MidiControl
                     Link.CurrentScene = scene;
                 }
                 if (toggleXY) err = Link.SendSysEx(Link.SysEx.BuildXY(id, state.IsX, true));
-                else err = Link.SendSysEx(Link.SysEx.BuildParameter(id, 255, state.Engaged ? 1 : 0, true));
+                else err = Link.SendSysEx(Link.SysEx.BuildParameter(id, AxeFxSysEx.BypassParameterId, state.Engaged ? 1 : 0, true));
                 Thread.Sleep(toggleXY ? 400 : 150);
                 string e2;
                 List<AxeFxBlockState> now = Link.GetBlocks(out e2);
