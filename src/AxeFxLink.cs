@@ -238,10 +238,10 @@ public class AxeFxLink : IDisposable
         int unitPreset = preset - UnitPcOffset;
         if (unitPreset < 0) return $"Preset {preset} can't be reached with MIDI PC OFFSET {UnitPcOffset}.";
 
-        var cc = SendCC(0, AxeFxData.BankOf(unitPreset));
-        if (cc != null) return cc;
-        cc = SendPC(AxeFxData.ProgramOf(unitPreset));
-        if (cc != null) return cc;
+        var e = SendCC(0, AxeFxData.BankOf(unitPreset));
+        if (e != null) return e;
+        e = SendPC(AxeFxData.ProgramOf(unitPreset));
+        if (e != null) return e;
 
         lastSelectedPreset = preset;
         CurrentPreset = preset;

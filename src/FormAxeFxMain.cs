@@ -22,7 +22,7 @@ namespace MidiControl
         FormMidiLog formLog;
         FormExtControllers formExt;
         FormStageMonitorControl formStage;
-        string projectBasePath = AppDomain.CurrentDomain.BaseDirectory;
+        string programFolder = AppDomain.CurrentDomain.BaseDirectory;
         const string HelpPdfName = "AxeFXIIControlHelp.pdf";
         const string BuyMeACoffeeUrl = "https://www.buymeacoffee.com/workbench-support";
         readonly StageMonitorSettings monitorSettings = new StageMonitorSettings();
@@ -53,7 +53,7 @@ namespace MidiControl
         readonly Label labelPresetCount = new Label();
         readonly List<Control> liveControls = new List<Control>();
         readonly ArrayList midiInDevices = new ArrayList(), midiOutDevices = new ArrayList();
-        MidiOutDevice mod;
+        MidiOutDevice outputDevice;
         string lastMidiDevice = "", lastMidiInDevice = "";
         readonly ToolTip tips = new ToolTip { AutoPopDelay = 15000 };
         readonly Timer pollTimer = new Timer { Interval = 2500 };
@@ -77,7 +77,7 @@ namespace MidiControl
         public AxeFxLink Link { get { return link; } }
         public PresetCache Cache { get { return cache; } }
         public SetlistLibrary Setlists { get { return setlists; } }
-        public string ProgramFolder { get { return projectBasePath; } }
+        public string ProgramFolder { get { return programFolder; } }
         public SetlistPlayer Player { get { return player; } }
         public SetlistNotes Notes { get { return notes; } }
         public StageMonitorSettings MonitorSettings { get { return monitorSettings; } }
@@ -89,7 +89,7 @@ namespace MidiControl
         {
             link.AttachUi(System.Threading.SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext());
             player = new SetlistPlayer(this);
-            notes = new SetlistNotes(projectBasePath);
+            notes = new SetlistNotes(programFolder);
             foot = new FootController(this);
             // keep the local cache correct when anything else reads a preset name
             link.PresetRead += OnPresetRead;
@@ -508,13 +508,13 @@ namespace MidiControl
         {
             try
             {
-                string ico = System.IO.Path.Combine(projectBasePath, "AxeFXIIControl.ico");
+                string ico = System.IO.Path.Combine(programFolder, "AxeFXIIControl.ico");
                 if (System.IO.File.Exists(ico)) Icon = new Icon(ico);
             }
             catch (Exception) { }
             LoadSettings();
             FillPresetCombo();
-            setlists = SetlistLibrary.Load(projectBasePath);
+            setlists = SetlistLibrary.Load(programFolder);
             foot.Load();
             FillDeviceLists();
             if (!string.IsNullOrEmpty(lastMidiDevice)) OpenOutput(lastMidiDevice, false);
@@ -551,7 +551,7 @@ namespace MidiControl
             SaveSettings();
             try { foot.Close(); } catch (Exception) { }
             try { link.Dispose(); } catch (Exception) { }
-            if (mod != null) { try { mod.MidiOutClose(); } catch (Exception) { } }
+            if (outputDevice != null) { try { outputDevice.MidiOutClose(); } catch (Exception) { } }
         }
 
         // ---------- MIDI ----------
@@ -574,8 +574,8 @@ namespace MidiControl
         void OpenOutput(string name, bool quiet = false)
         {
             string before = labelMessage.Text;
-            if (mod != null) { try { mod.MidiOutClose(); } catch (Exception) { } }
-            mod = null;
+            if (outputDevice != null) { try { outputDevice.MidiOutClose(); } catch (Exception) { } }
+            outputDevice = null;
             link.SetOutput(null);
             if (string.IsNullOrEmpty(name)) { UpdateConnectionLabel(); return; }
             MidiDeviceAbstract.ConfigMidiDevices(midiInDevices, midiOutDevices);
@@ -585,7 +585,7 @@ namespace MidiControl
                 if (m.deviceName != name) continue;
                 if (m.MidiOutOpen())
                 {
-                    mod = m;
+                    outputDevice = m;
                     link.SetOutput(m);
                     lastMidiDevice = name;
                     labelMessage.Text = "MIDI Out device " + name + " opened.";
@@ -593,7 +593,7 @@ namespace MidiControl
                 else labelMessage.Text = "Could not open MIDI Out device " + name + " (is another program using it? Close Axe-Edit or Fractal-Bot).";
                 break;
             }
-            if (mod == null && labelMessage.Text.Length == 0) labelMessage.Text = "MIDI Out device " + name + " not found. Connect the Axe-Fx II (USB) and press Refresh.";
+            if (outputDevice == null && labelMessage.Text.Length == 0) labelMessage.Text = "MIDI Out device " + name + " not found. Connect the Axe-Fx II (USB) and press Refresh.";
             if (quiet) labelMessage.Text = before;
             UpdateConnectionLabel();
         }
@@ -621,7 +621,7 @@ namespace MidiControl
                 // winmm locks can outlive the handle after a reset - close everything and start fresh
                 link.CloseInput();
                 link.SetOutput(null);
-                if (mod != null) { try { mod.MidiOutClose(); } catch (Exception) { } mod = null; }
+                if (outputDevice != null) { try { outputDevice.MidiOutClose(); } catch (Exception) { } outputDevice = null; }
             }
             string outName = comboOut.SelectedItem as string ?? lastMidiDevice;
             string inName = comboIn.SelectedItem as string ?? lastMidiInDevice;
@@ -1163,7 +1163,7 @@ namespace MidiControl
 
         void ShowHelp()
         {
-            string pdf = System.IO.Path.Combine(projectBasePath, HelpPdfName);
+            string pdf = System.IO.Path.Combine(programFolder, HelpPdfName);
             if (!System.IO.File.Exists(pdf))
             {
                 MessageBox.Show("The help file wasn't found:\n\n" + pdf, "AxeFXIIControl Help");
@@ -1195,7 +1195,7 @@ namespace MidiControl
 
         void ShowVersionHistory(IWin32Window owner)
         {
-            using (FormVersionHistory f = new FormVersionHistory(projectBasePath, showVersionHistoryOnStartup))
+            using (FormVersionHistory f = new FormVersionHistory(programFolder, showVersionHistoryOnStartup))
             {
                 f.ShowDialog(owner);
                 if (f.ShowOnStartup != showVersionHistoryOnStartup)
@@ -1334,8 +1334,8 @@ namespace MidiControl
             try { link.Disconnect(); } catch (Exception) { }
             link.CloseInput();
             link.SetOutput(null);
-            if (mod != null) { try { mod.MidiOutClose(); } catch (Exception) { } }
-            mod = null;
+            if (outputDevice != null) { try { outputDevice.MidiOutClose(); } catch (Exception) { } }
+            outputDevice = null;
             foreach (Control c in liveControls) c.Enabled = false;
             comboOut.Enabled = comboIn.Enabled = false;
             buttonTestMidi.Enabled = false;
@@ -1499,7 +1499,7 @@ namespace MidiControl
 
         System.Configuration.Configuration OpenSettingsConfiguration()
         {
-            string path = System.IO.Path.Combine(projectBasePath, configFileName);
+            string path = System.IO.Path.Combine(programFolder, configFileName);
             if (!System.IO.File.Exists(path)) System.IO.File.WriteAllText(path, "<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n<configuration>\r\n  <appSettings>\r\n  </appSettings>\r\n</configuration>\r\n");
             System.Configuration.ExeConfigurationFileMap map = new System.Configuration.ExeConfigurationFileMap { ExeConfigFilename = path };
             return System.Configuration.ConfigurationManager.OpenMappedExeConfiguration(map, System.Configuration.ConfigurationUserLevel.None);
@@ -1530,8 +1530,8 @@ namespace MidiControl
                 link.Map.Load(s);
                 monitorSettings.Load(s);
                 cache.Load(s);
-                if (cache.Presets.Count == 0 && cache.ImportOldFile(projectBasePath)) SavePresetCache();
-                if (cache.Presets.Count == 0 && cache.LoadFactory(projectBasePath)) SavePresetCache();
+                if (cache.Presets.Count == 0 && cache.ImportOldFile(programFolder)) SavePresetCache();
+                if (cache.Presets.Count == 0 && cache.LoadFactory(programFolder)) SavePresetCache();
             }
             catch (Exception ex)
             {
@@ -1571,7 +1571,7 @@ namespace MidiControl
 
         public string SaveSetlists()
         {
-            return setlists.Save(projectBasePath);
+            return setlists.Save(programFolder);
         }
     }
 }

@@ -260,15 +260,15 @@ namespace MidiControl
             };
             num.ValueChanged += delegate { show(); };
             show();
-            Ui.Button(p, "-1", 182, 6, 50, delegate { if (num.Value > 0) num.Value--; Load((int)num.Value); });
-            Ui.Button(p, "+1", 238, 6, 50, delegate { if (num.Value < max) num.Value++; Load((int)num.Value); });
-            Ui.Button(p, "Load Preset", 4, 40, 140, delegate { Load((int)num.Value); });
+            Ui.Button(p, "-1", 182, 6, 50, delegate { if (num.Value > 0) num.Value--; LoadPreset((int)num.Value); });
+            Ui.Button(p, "+1", 238, 6, 50, delegate { if (num.Value < max) num.Value++; LoadPreset((int)num.Value); });
+            Ui.Button(p, "Load Preset", 4, 40, 140, delegate { LoadPreset((int)num.Value); });
             Ui.Label(p, "Sends Bank Select (CC#0) then Program Change on " + ChannelText + ". I/O > MIDI > PROG CHANGE must be ON.", 4, 80);
             if (Link.UnitPcOffset != 0)
                 Ui.Label(p, "The app subtracts your unit's MIDI PC OFFSET (" + Link.UnitPcOffset + ").", 4, 100);
         }
 
-        private void Load(int preset)
+        private void LoadPreset(int preset)
         {
             if (!NeedOutput()) return;
             Result(Link.SelectPreset(preset), "Preset " + preset + " selected.");

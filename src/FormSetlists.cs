@@ -279,8 +279,8 @@ SetlistPlayer Player{get{return host.Player;}}
 		void DeleteSetlist()
 		{
 			Setlist s=Current;if(s==null){labelStatus.Text="Select a setlist first.";return;}
-			bool noting=host.Notes.Get(s.Name).Length>0;
-			if(MessageBox.Show(this,"Delete the setlist \""+s.Name+"\" ("+s.Songs.Count+" songs)"+(noting?" and its notes":"")+"?","Delete Setlist",MessageBoxButtons.OKCancel,MessageBoxIcon.Warning)!=DialogResult.OK)return;
+			bool hasNotes=host.Notes.Get(s.Name).Length>0;
+			if(MessageBox.Show(this,"Delete the setlist \""+s.Name+"\" ("+s.Songs.Count+" songs)"+(hasNotes?" and its notes":"")+"?","Delete Setlist",MessageBoxButtons.OKCancel,MessageBoxIcon.Warning)!=DialogResult.OK)return;
 			int i=CurrentIndex;
 			Lib.Setlists.RemoveAt(i);
 			host.Notes.Remove(s.Name);

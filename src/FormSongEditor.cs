@@ -95,17 +95,17 @@ namespace MidiControl
             if (sections.Rows.Count == 0) sections.Rows.Add("Main", "Scene 1", "");
 
             Ui.Button(this, "Add Section", 492, 134, 116, delegate {
-                string[] presets = { "Intro", "Verse", "Chorus", "Bridge", "Solo", "Outro" };
+                string[] names = { "Intro", "Verse", "Chorus", "Bridge", "Solo", "Outro" };
                 int count = sections.Rows.Count;
-                sections.Rows.Add(count < presets.Length ? presets[count] : "Section " + (count + 1),
+                sections.Rows.Add(count < names.Length ? names[count] : "Section " + (count + 1),
                                   "Scene " + Math.Min(8, count + 1), "");
             });
             Ui.Button(this, "Remove", 492, 164, 116, delegate {
                 if (sections.SelectedRows.Count > 0 && sections.Rows.Count > 1)
                     sections.Rows.RemoveAt(sections.SelectedRows[0].Index);
             });
-            Ui.Button(this, "Move Up", 492, 194, 116, delegate { Move(-1); });
-            Ui.Button(this, "Move Down", 492, 224, 116, delegate { Move(1); });
+            Ui.Button(this, "Move Up", 492, 194, 116, delegate { MoveSection(-1); });
+            Ui.Button(this, "Move Down", 492, 224, 116, delegate { MoveSection(1); });
             Ui.Button(this, "Try Scene", 492, 264, 116, delegate {
                 if (sections.SelectedRows.Count == 0) return;
                 DataGridViewRow row = sections.SelectedRows[0];
@@ -156,7 +156,7 @@ namespace MidiControl
             return int.TryParse(text, out preset) && preset >= 0 && preset < host.Link.PresetCount ? preset : -1;
         }
 
-        void Move(int delta)
+        void MoveSection(int delta)
         {
             if (sections.SelectedRows.Count == 0) return;
             int from = sections.SelectedRows[0].Index;

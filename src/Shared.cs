@@ -489,9 +489,9 @@ namespace MidiControl
         /// <summary>The name of a block's currently-selected type, from its Type parameter.</summary>
         string TypeName(int block)
         {
-            string engName, unitText;
-            link.GetParameter(block, TypeParameter, out engName, out unitText);
-            return engName ?? "";
+            string name, error;
+            link.GetParameter(block, TypeParameter, out name, out error);
+            return name ?? "";
         }
 
         /// <summary>A friendly note about the scan's duration.</summary>
