@@ -601,8 +601,7 @@ public class AxeFxLink : IDisposable
 
             if (n >= 0 && name != null && blocks != null)
             {
-                int pn = n; string nm = name; var bl = blocks;
-                Post(() => PresetRead?.Invoke(pn, nm, bl));
+                Post(() => PresetRead?.Invoke(n, name, blocks));
             }
 
             Post(() => StateChanged?.Invoke());

@@ -243,11 +243,10 @@ namespace MidiControl
             string[] parts = cleaned.Split(new char[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string p in parts)
             {
-                string s = p;
-                if (s.Length % 2 != 0) return null;
-                for (int i = 0; i < s.Length; i += 2)
+                if (p.Length % 2 != 0) return null;
+                for (int i = 0; i < p.Length; i += 2)
                 {
-                    try { outList.Add(Convert.ToByte(s.Substring(i, 2), 16)); }
+                    try { outList.Add(Convert.ToByte(p.Substring(i, 2), 16)); }
                     catch { return null; }
                 }
             }

@@ -353,10 +353,9 @@ namespace MidiControl
                         if (!longTimers.TryGetValue(b, out t2))
                         {
                             t2 = new Timer { Interval = 600 };
-                            var bb = b;
-                            t2.Tick += (s, e) => { t2.Stop(); longFired.Add(bb);
-                                var r = Run(bb.LongAction, 0, 127, bb);
-                                if (Activity != null) Activity("Long press  ->  " + (r ?? FootMapping.ActionName(bb.LongAction))); };
+                            t2.Tick += (s, e) => { t2.Stop(); longFired.Add(b);
+                                var r = Run(b.LongAction, 0, 127, b);
+                                if (Activity != null) Activity("Long press  ->  " + (r ?? FootMapping.ActionName(b.LongAction))); };
                             longTimers[b] = t2;
                         }
                         t2.Stop(); t2.Start();

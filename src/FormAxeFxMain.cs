@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace MidiControl
@@ -564,9 +565,9 @@ namespace MidiControl
             comboIn.Items.Clear();
             foreach (string n in AxeFxSysEx.GetInputDeviceNames()) comboIn.Items.Add(n);
             if (string.IsNullOrEmpty(lastMidiDevice))
-                lastMidiDevice = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Cast<string>(comboOut.Items), delegate(string n) { return n.ToUpperInvariant().Contains("AXE"); }) ?? "";
+                lastMidiDevice = comboOut.Items.Cast<string>().FirstOrDefault(n => n.ToUpperInvariant().Contains("AXE")) ?? "";
             if (string.IsNullOrEmpty(lastMidiInDevice))
-                lastMidiInDevice = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Cast<string>(comboIn.Items), delegate(string n) { return n.ToUpperInvariant().Contains("AXE"); }) ?? "";
+                lastMidiInDevice = comboIn.Items.Cast<string>().FirstOrDefault(n => n.ToUpperInvariant().Contains("AXE")) ?? "";
             if (comboOut.Items.Contains(lastMidiDevice)) comboOut.SelectedItem = lastMidiDevice;
             if (comboIn.Items.Contains(lastMidiInDevice)) comboIn.SelectedItem = lastMidiInDevice;
         }
@@ -944,11 +945,9 @@ namespace MidiControl
 
         void UpdateBlocks()
         {
-            List<AxeFxBlockState> shown = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(
-                System.Linq.Enumerable.Where(link.Blocks, delegate(AxeFxBlockState b) { return b.Info == null || b.Info.CanBypass; }),
-                delegate(AxeFxBlockState b) { return b.Name; }));
-            List<int> ids = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(shown, delegate(AxeFxBlockState b) { return b.Id; }));
-            if (!System.Linq.Enumerable.SequenceEqual(ids, shownBlockIds))
+            List<AxeFxBlockState> shown = link.Blocks.Where(b => b.Info == null || b.Info.CanBypass).OrderBy(b => b.Name).ToList();
+            List<int> ids = shown.Select(b => b.Id).ToList();
+            if (!ids.SequenceEqual(shownBlockIds))
             {
                 blockPanel.SuspendLayout();
                 blockPanel.Controls.Clear();
@@ -968,7 +967,7 @@ namespace MidiControl
             foreach (Control c in blockPanel.Controls)
             {
                 LedButton lb = (LedButton)c;
-                AxeFxBlockState b = System.Linq.Enumerable.FirstOrDefault(shown, delegate(AxeFxBlockState x) { return x.Id == (int)lb.Data; });
+                AxeFxBlockState b = shown.FirstOrDefault(x => x.Id == (int)lb.Data);
                 if (b == null) continue;
                 lb.Text = b.Name;
                 lb.Active = b.Engaged;
@@ -984,7 +983,7 @@ namespace MidiControl
             LedButton lb = (LedButton)sender;
             if (!lb.ClientRectangle.Contains(e.Location)) return;   // released outside the button
             int id = (int)lb.Data;
-            AxeFxBlockState b = System.Linq.Enumerable.FirstOrDefault(link.Blocks, delegate(AxeFxBlockState x) { return x.Id == id; });
+            AxeFxBlockState b = link.Blocks.FirstOrDefault(x => x.Id == id);
             if (b == null) return;
             string err;
             if (e.Button == MouseButtons.Right)
@@ -1125,8 +1124,7 @@ namespace MidiControl
                     if (formExt == null || formExt.IsDisposed)
                     {
                         formExt = new FormExtControllers(link);
-                        Point p = PointToScreen(new Point(228, 120));
-                        formExt.Location = p;
+                        formExt.Location = PointToScreen(new Point(228, 120));
                         formExt.Show(this);
                         if (PresetScanner.Running) formExt.SetBusy(true);
                     }
@@ -1241,15 +1239,13 @@ namespace MidiControl
                 string p = Environment.GetFolderPath(f);
                 if (!string.IsNullOrEmpty(p)) roots.Add(System.IO.Path.Combine(p, "Fractal Audio"));
             }
-            foreach (string root in System.Linq.Enumerable.Distinct(roots))
+            foreach (string root in roots.Distinct())
             {
                 try
                 {
                     if (!System.IO.Directory.Exists(root)) continue;
-                    string found = System.Linq.Enumerable.FirstOrDefault(
-                        System.Linq.Enumerable.OrderBy(
-                            System.Linq.Enumerable.Where(System.IO.Directory.GetFiles(root, "Axe-Edit*.exe", System.IO.SearchOption.AllDirectories), delegate(string f) { return IsAxeEditII(System.IO.Path.GetFileName(f)); }),
-                            delegate(string f) { return f.Length; }));
+                    string found = System.IO.Directory.GetFiles(root, "Axe-Edit*.exe", System.IO.SearchOption.AllDirectories)
+                        .Where(f => IsAxeEditII(System.IO.Path.GetFileName(f))).OrderBy(f => f.Length).FirstOrDefault();
                     if (found != null) return found;
                 }
                 catch (Exception) { }
@@ -1286,7 +1282,7 @@ namespace MidiControl
             try
             {
                 // already open (e.g. started before this Workbench run) - just grab it
-                p = System.Linq.Enumerable.FirstOrDefault(System.Diagnostics.Process.GetProcesses(), delegate(System.Diagnostics.Process x) { try { return IsAxeEditII(x.ProcessName); } catch (Exception) { return false; } });
+                p = System.Diagnostics.Process.GetProcesses().FirstOrDefault(x => { try { return IsAxeEditII(x.ProcessName); } catch (Exception) { return false; } });
             }
             catch (Exception) { }
             if (p == null)
@@ -1411,7 +1407,7 @@ namespace MidiControl
         {
             if (PresetScanner.Running || number < 0 || number >= link.PresetCount || string.IsNullOrEmpty(name)) return;
             // the same block codes the scanner uses, so both sources agree
-            string codes = string.Join(" ", System.Linq.Enumerable.Select(blocks, delegate(AxeFxBlockState b)
+            string codes = string.Join(" ", blocks.Select(b =>
             {
                 return b.Info != null ? b.Info.Code + (char.IsDigit(b.Info.Name[b.Info.Name.Length - 1]) ? b.Info.Name.Substring(b.Info.Name.Length - 1) : "") : "#" + b.Id;
             }));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
 using System.Drawing;
 using System.ComponentModel;
@@ -30,7 +31,7 @@ public class FormCcMap : Form {
 		groupBox.Location = new Point(56, 12);
 		groupBox.Size = new Size(200, 21);
 		groupBox.Items.Add("All functions");
-		foreach (string group in System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Select(AxeFxData.CcFunctions, f => f.Group)))
+		foreach (string group in AxeFxData.CcFunctions.Select(f => f.Group).Distinct())
 			    groupBox.Items.Add(group);
 		groupBox.SelectedIndex = 0;
 		groupBox.SelectedIndexChanged += (s, e) => Fill();
@@ -94,7 +95,7 @@ public class FormCcMap : Form {
 	void Fill () {
 		filling = true;
 		string group = groupBox.SelectedIndex > 0 ? (string)groupBox.SelectedItem : null;
-		shown = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(AxeFxData.CcFunctions, f => group == null || f.Group == group));
+		shown = AxeFxData.CcFunctions.Where(f => group == null || f.Group == group).ToList();
 		grid.Rows.Clear();
 		foreach (CcFunction f in shown) {
 			int cc = host.Link.Map.Get(f.Key);
@@ -115,7 +116,7 @@ public class FormCcMap : Form {
 
 	string Note (CcFunction f) {
 		List<CcFunction> dup = host.Link.Map.Conflicts(f.Key);
-		if (dup.Count > 0) return "Same CC as: " + string.Join(", ", System.Linq.Enumerable.Select(dup, x => x.Name));
+		if (dup.Count > 0) return "Same CC as: " + string.Join(", ", dup.Select(x => x.Name));
 		if (f.Key == "tempo") return "Any value is a tap";
 		if (f.Key.StartsWith("volume")) return "Saves the preset!";
 		if (f.Key == "sceneSelect") return "Value = scene - 1";

@@ -406,9 +406,7 @@ namespace MidiControl
                     try { g.FirstDisplayedScrollingRowIndex = Math.Max(0, i - 3); } catch (Exception) { }
                 }
                 Timer fade = new Timer { Interval = 350 };
-                DataGridView gg = g;
-                int rr = i;
-                fade.Tick += (s, e) => { fade.Stop(); fade.Dispose(); if (!IsDisposed && rr < gg.Rows.Count) WriteRow(gg, rr); };
+                fade.Tick += (s, e) => { fade.Stop(); fade.Dispose(); if (!IsDisposed && i < g.Rows.Count) WriteRow(g, i); };
                 fade.Start();
             }
         }

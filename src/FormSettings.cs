@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
@@ -15,7 +16,7 @@ namespace MidiControl {
         private readonly Label countLabel = new Label();
         private readonly Label preview = new Label();
         private readonly Label previewTitle = new Label();
-        private System.Collections.Generic.List<AxeFxFunction> shown = new System.Collections.Generic.List<AxeFxFunction>();
+        private List<AxeFxFunction> shown = new List<AxeFxFunction>();
 
         public FormSettings(IAxeFxHost host) {
             this.host = host;
