@@ -41,9 +41,11 @@ public class AxeFxLink : IDisposable
     public int LooperBits = 0;
     public int LooperPosition = 0;
 
-    int lastSelectedPreset = -1;                // remembers the last preset we asked for, so
-    int incomingBank = 0;                       // the preset number the unit reports can be
-    int busyCount = 0;                          // cross-checked against it (byte order)
+    // remembers the last preset we asked for, so the preset number the unit
+    // reports can be cross-checked against it (byte order)
+    int lastSelectedPreset = -1;
+    int incomingBank = 0;
+    int busyCount = 0;
     int presetSysExOrder = 0;                   // 0 unknown, 1 = MSB first, 2 = LSB first
 
     public bool IsOutputOpen => output != null && output.handle != IntPtr.Zero;
